@@ -82,6 +82,7 @@ namespace SolviMex.Updater
                 // Boyu ve özeti tutan dosya kalır; diğerleri indirilir.
                 var missing = new List<ShelfFile>();
                 long done = 0;
+                long total = InstalledBytes;
                 var files = Remote!.files;
                 for (int i = 0; i < files.Count; i++)
                 {
@@ -90,11 +91,11 @@ namespace SolviMex.Updater
                         missing.Add(files[i]);
                     }
                     done += files[i].size;
-                    OnProgress?.Invoke(new Progress("dogrulaniyor", done, InstalledBytes, files[i].path, FilesDone: i + 1, FilesTotal: files.Count));
+                    OnProgress?.Invoke(new Progress("dogrulaniyor", done, total, files[i].path, FilesDone: i + 1, FilesTotal: files.Count));
                 }
 
                 OnPhase?.Invoke(Strings.T("phase.downloading"));
-                long total = missing.Sum(f => f.size);
+                total = missing.Sum(f => f.size);
                 done = 0;
                 var clock = Stopwatch.StartNew();
                 byte[] buffer = new byte[81920];

@@ -15,8 +15,9 @@ namespace SolviMex.Updater
         // Sondaki ayraçlar atılır; kök kök olarak kalır.
         public static string Normalize(string dir)
         {
-            string trimmed = dir.Trim().TrimEnd('/', '\\');
-            string root = Path.GetPathRoot(dir.Trim()) ?? "";
+            dir = dir.Trim();
+            string trimmed = dir.TrimEnd('/', '\\');
+            string root = Path.GetPathRoot(dir) ?? "";
             return trimmed.Length < root.Length ? root : trimmed;
         }
 
