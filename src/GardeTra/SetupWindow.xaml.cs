@@ -198,6 +198,7 @@ public partial class SetupWindow : Window
 
         _busy = true;
         _cts = new CancellationTokenSource();
+        CancelButton.IsEnabled = true;
 
         PageFolder.Visibility = Visibility.Collapsed;
         PageProgress.Visibility = Visibility.Visible;
