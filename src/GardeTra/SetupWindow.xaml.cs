@@ -44,7 +44,7 @@ public partial class SetupWindow : Window
     private void ApplyTexts()
     {
         Title = Strings.T("setup.title");
-        HeaderKind.Text = Strings.T("setup.title");
+        HeaderTitle.Text = Strings.T("setup.title");
         WelcomeText.Text = Strings.T("setup.welcome");
         FolderLabel.Text = Strings.T("setup.folder");
         BrowseButton.Content = Strings.T("btn.browse");
