@@ -243,7 +243,7 @@ public partial class SetupWindow : Window
         Bar.IsIndeterminate = p.Indeterminate;
         if (!p.Indeterminate && p.Total > 0)
         {
-            Bar.Value = Math.Min(1000, p.Done * 1000d / p.Total);
+            Bar.Value = Math.Min(Bar.Maximum, p.Done * Bar.Maximum / p.Total);
         }
 
         switch (p.Phase)
